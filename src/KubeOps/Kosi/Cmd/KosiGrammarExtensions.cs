@@ -89,7 +89,7 @@ public static class KosiGrammarExtensions
     }
 
     // Method to convert the parse tree to yaml
-    public static string ToYamlString(ParseTreeNode node, int level, bool addIncludes, bool debug = false)
+    public static string ToYamlString(this ParseTreeNode node, int level, bool addIncludes, bool debug = false)
     {
         var stringBuilder = new StringBuilder();
 
