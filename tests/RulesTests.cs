@@ -111,4 +111,24 @@ public class RulesTests
         Assert.Equal("Included file chart.tgz not found.", faults[1]);
         Assert.Equal("No plug-in found for task 'helm' in section installation.", faults[2]);
     }
+
+    [Fact]
+    public void Plugins_AreFoundByTaskName_AndATaskWithoutOneFails()
+    {
+        using var kosi = new KosiHome();
+        kosi.InstallPlugin();
+        var plugins = Path.Combine(kosi.Root, "plugins");
+        Assert.Equal("PluginKosi", PluginHost.Find(plugins, "KOSI")?.GetName());
+        Assert.Null(PluginHost.Find(plugins, "helm"));
+        Assert.Null(PluginHost.Find(Path.Combine(kosi.Root, "missing"), "kosi"));
+
+        var package = Path.Combine(kosi.Work, "helm.tgz");
+        File.WriteAllBytes(package, PackageArchive.Write(new Dictionary<string, byte[]>
+        {
+            ["package.yaml"] = "name: chart\nversion: 1\ninstallation:\n  tasks:\n    - helm: {command: install}\n"u8.ToArray(),
+        }));
+        var (code, output) = kosi.Run("install", "-p", package);
+        Assert.Equal(1, code);
+        Assert.Contains("No plug-in found for task 'helm'.", output);
+    }
 }
