@@ -434,13 +434,8 @@ public class KosiLib : IKosi
 
     private static IEnumerable<(string Task, ITree Parameters)> Tasks(ITree package, string section)
     {
-        object tasks = null;
-        if (MapAt(package, section)?.TryGetValue("tasks", out tasks) != true || tasks is not IList<object> list)
-        {
-            yield break;
-        }
-
-        foreach (var task in list.OfType<IDictionary<string, object>>().SelectMany(item => item))
+        var tasks = MapAt(package, section) is { } map && map.TryGetValue("tasks", out var list) ? list as IList<object> : null;
+        foreach (var task in (tasks ?? []).OfType<IDictionary<string, object>>().SelectMany(item => item))
         {
             yield return (task.Key, new Tree(task.Value as IDictionary<string, object> ?? new Dictionary<string, object>()));
         }
