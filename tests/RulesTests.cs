@@ -75,6 +75,8 @@ public class RulesTests
             }
             install {
               kosi(command = "pull", package = "a:1");
+              kosi();
+              kosi() { kosi(); }
             }
             """;
         var grammar = new KosiGrammar();
@@ -83,6 +85,7 @@ public class RulesTests
         var tree = Tree.FromYaml(yaml);
         Assert.Equal(["apiversion", "name", "version", "includes", "installation"], tree.GetAllKeys());
         Assert.Equal("registry.local", tree.GetElement("includes.containers.web.registry"));
+        Assert.Equal(3, tree.GetList("installation.tasks").Count);
         var task = (IDictionary<string, object>)tree.GetList("installation.tasks")[0];
         Assert.Equal("a:1", new Tree((IDictionary<string, object>)task["kosi"]).GetElement("package"));
     }

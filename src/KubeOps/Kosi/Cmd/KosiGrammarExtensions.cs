@@ -171,6 +171,7 @@ public static class KosiGrammarExtensions
             value = node.ChildNodes[0].ChildNodes[2].Token.ValueString;
         }
 
+        value = EscapeQuoted(value);
         var word = name.ToLower() + ": \"" + value + "\"";
 
         if (name == "LANGUAGEVERSION")
@@ -210,9 +211,9 @@ public static class KosiGrammarExtensions
         foreach (var containerInclude in node.ChildNodes[3].ChildNodes)
         {
             var key = containerInclude.ChildNodes[0];
-            var registry = containerInclude.ChildNodes[3].Token.ValueString;
-            var image = containerInclude.ChildNodes[5].Token.ValueString;
-            var tag = containerInclude.ChildNodes[7].Token.ValueString;
+            var registry = EscapeQuoted(containerInclude.ChildNodes[3].Token.ValueString);
+            var image = EscapeQuoted(containerInclude.ChildNodes[5].Token.ValueString);
+            var tag = EscapeQuoted(containerInclude.ChildNodes[7].Token.ValueString);
 
             word += Indent(2) + $"{key.Token.Text}:" + Environment.NewLine;
             word += Indent(3) + $"registry: \"{registry}\"" + Environment.NewLine;
@@ -268,7 +269,7 @@ public static class KosiGrammarExtensions
 
         var optionList = node.ChildNodes[1].ChildNodes[1];
 
-        foreach (var item in optionList.ChildNodes[0].ChildNodes)
+        foreach (var item in optionList.ChildNodes.SelectMany(parameterList => parameterList.ChildNodes))
         {
             var key = item.ChildNodes[0].Token.ValueString;
 
@@ -276,13 +277,19 @@ public static class KosiGrammarExtensions
 
             if (ContainSpecialCharacter(value))
             {
-                value = "\"" + value + "\"";
+                value = "\"" + EscapeQuoted(value) + "\"";
             }
 
             word += Indent(level + 4) + $"{key}: {value}" + Environment.NewLine;
         }
 
         return word;
+    }
+
+    // Escapes a value for a double-quoted YAML scalar
+    private static string EscapeQuoted(string value)
+    {
+        return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
     }
 
     private static bool ContainSpecialCharacter(string value)
@@ -301,11 +308,16 @@ public static class KosiGrammarExtensions
 
         var optionList = node.ChildNodes[1].ChildNodes[1];
 
-        foreach (var item in optionList.ChildNodes[0].ChildNodes)
+        foreach (var item in optionList.ChildNodes.SelectMany(parameterList => parameterList.ChildNodes))
         {
             var key = item.ChildNodes[0].Token.ValueString;
 
             var value = item.ChildNodes[2].ChildNodes[0].Token.ValueString;
+
+            if (ContainSpecialCharacter(value))
+            {
+                value = "\"" + EscapeQuoted(value) + "\"";
+            }
 
             word += Indent(level + 4) + $"{key}: {value}" + Environment.NewLine;
         }
