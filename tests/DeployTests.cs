@@ -91,7 +91,8 @@ public class DeployTests(HubFixture hub)
         Assert.Contains("Could not find command update-bye", output);
         Assert.Contains("install-bye", File.ReadAllText(Record(kosi, "shop", "web")));
 
-        output = kosi.Run("update", "-p", package, "-f", "values.yaml", "--dname", "other", "--namespace", "shop").Output;
+        (var code, output) = kosi.Run("update", "-p", package, "-f", "values.yaml", "--dname", "other", "--namespace", "shop");
+        Assert.Equal(1, code);
         Assert.Contains("Deployment other not found in namespace shop.", output);
         Assert.DoesNotContain("update-hello", output);
     }
@@ -105,7 +106,9 @@ public class DeployTests(HubFixture hub)
         var output = kosi.Run("delete", "-p", package, "-f", "values.yaml", "--dname", "web", "--namespace", "shop").Output;
         Assert.Contains("Could not find command delete-hello", output);
         Assert.False(File.Exists(Record(kosi, "shop", "web")));
-        Assert.Contains("Deployment web not found", kosi.Run("delete", "-p", package, "-f", "values.yaml", "--dname", "web", "--namespace", "shop").Output);
+        (var code, output) = kosi.Run("delete", "-p", package, "-f", "values.yaml", "--dname", "web", "--namespace", "shop");
+        Assert.Equal(1, code);
+        Assert.Contains("Deployment web not found", output);
     }
 
     [Fact]

@@ -61,7 +61,9 @@ public class HubTests(HubFixture hub)
         var output = kosi.Run("search", "--hub", "search", "--ps", "shop").Output;
         Assert.Matches($@"webshop +1\.0\.0 +{PackageArchive.Sha256(package)}", output);
         Assert.DoesNotContain("database", output);
-        Assert.Contains("invalid special characters", kosi.Run("search", "--hub", "search", "--ps", "shop*").Output);
+        var (code, refused) = kosi.Run("search", "--hub", "search", "--ps", "shop*");
+        Assert.Equal(1, code);
+        Assert.Contains("invalid special characters", refused);
     }
 
     [Fact]

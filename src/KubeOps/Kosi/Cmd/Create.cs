@@ -32,7 +32,9 @@ public class Create
         catch (Exception ex)
         {
           Log.Error(logChannel, ex.Message);
+          return 1;
         }
+        return 0;
       })
     };
 

@@ -106,7 +106,7 @@ public class Delete
                     Console.WriteLine("  namespacename, --namespace          Set kubernetes namespace from installation");
                     Console.WriteLine("  -?, -h, --help                      Show help and usage information");
                     Console.WriteLine("");
-                    return;
+                    return 1;
                 }
                 List<FileStream> _fileStreamList = new List<FileStream>();
                 if (fileNames.Length > 0){
@@ -121,13 +121,14 @@ public class Delete
                             throw new AppException(1000, $"{file} not found");                    
                         }
                     }
+                    _fileStreamList.ForEach(stream => stream.Dispose());
                 }
 
                 if (encryptedFileNames.Length > 0){
                     foreach(string encfile in encryptedFileNames){
                         if(!File.Exists(encfile)){
                             Log.Error(logChannel, $"encrypted yaml file {encfile} doesn't exist");
-                            return;
+                            return 1;
                         }
                         if(encfile.EndsWith(".yaml") || encfile.EndsWith(".yml")){
                             throw new AppException(1000, $"Cannot use value file {encfile} as encrypted value file.");
@@ -183,7 +184,9 @@ public class Delete
             catch (Exception e)
             {
                 Log.Error(this.logChannel, e.Message);
+                return 1;
             }
+            return 0;
         });
         return command;
     }     

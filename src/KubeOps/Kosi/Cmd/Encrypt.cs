@@ -76,8 +76,9 @@ public class Encrypt
                                 catch (Exception e)
                                 {
                                     Log.Error(this.logChannel, e.Message);
+                                    return 1;
                                 }
-                                return;
+                                return 0;
                               });
         return command;
     }     

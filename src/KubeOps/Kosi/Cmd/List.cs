@@ -35,7 +35,9 @@ public class List
             catch (Exception ex)
             {
                 Log.Error(logChannel,"Error while executing kosi list: " + ex.Message);
+                return 1;
             }
+            return 0;
         });
         return command;
     }

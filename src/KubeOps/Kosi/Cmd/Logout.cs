@@ -33,8 +33,9 @@ public class Logout
                 catch (Exception ex)
                 {
                     log.Error(logChannel, ex.Message);
+                    return 1;
                 }
-                return;
+                return 0;
             })
         };
     }

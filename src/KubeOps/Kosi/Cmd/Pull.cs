@@ -85,6 +85,7 @@ public class Pull
             catch (Exception ex)
             {
                 Log.Error(logChannel, ex.Message);
+                return 1;
             }
             return 0;
         });

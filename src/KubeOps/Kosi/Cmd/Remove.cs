@@ -49,7 +49,9 @@ public class Remove
             catch (Exception ex)
             {
                 Log.Error(logChannel, ex.Message);
+                return 1;
             }
+            return 0;
         });
         return command;
     }

@@ -50,7 +50,7 @@ public class Search
                              if (!ItemRegex.IsMatch(filter)) {
 
                             Log.Error(logChannel, $"search filter contains invalid special characters.");
-                            return;                  
+                            return 1;                  
                  }
                 IKosi kosiLib = Application.CreateKosiLib(_config);
                 kosiLib.Search(filter, hub);
@@ -58,8 +58,9 @@ public class Search
             catch (Exception ex)
             {
                 Log.Error(logChannel,ex.Message);
+                return 1;
             }
-            return;
+            return 0;
         });
         return command;
     }

@@ -76,7 +76,7 @@ public class Update
             Arity = new ArgumentArity(0, 1)
         });
 
-        command.Handler = CommandHandler.Create(new Action<string, string[], string[], string, string, string, string>(
+        command.Handler = CommandHandler.Create(new Func<string, string[], string[], string, string, string, string, int>(
             (packagename, fileNames, encryptedFileNames, localPackage, hub, deploymentname, namespacename) =>
             {
                 try
@@ -105,7 +105,7 @@ public class Update
                         Console.WriteLine("  namespacename, --namespace      Set kubernetes namespace for installation");
                         Console.WriteLine("  -?, -h, --help                  Show help and usage information");
                         Console.WriteLine("");
-                        return;
+                        return 1;
                     }
 
 
@@ -129,6 +129,7 @@ public class Update
                                 throw new AppException(1000, $"{psfileiterate} not found");
                             }
                         }
+                        fileStreams.ForEach(stream => stream.Dispose());
                     }
 
                     if (encryptedFileNames.Length > 0)
@@ -138,7 +139,7 @@ public class Update
                             if (!File.Exists(psfileiterate))
                             {
                                 Log.Error(logChannel, "encrypted yaml file " + psfileiterate + " doesn't exist", false);
-                                return;
+                                return 1;
                             }
 
                             if (psfileiterate.EndsWith(".yaml") || psfileiterate.EndsWith(".yml"))
@@ -204,7 +205,9 @@ public class Update
                 catch (Exception e)
                 {
                     Log.Error(logChannel, e.Message, false);
+                    return 1;
                 }
+                return 0;
 
             }));
         return command;
