@@ -132,6 +132,7 @@ public class DeployTests(HubFixture hub)
         var pulled = Path.Combine(kosi.Work, "pulled.tgz");
         var task = $"- kosi:\n        hub: \"{hub.Url}\"\n        command: ";
         var nested = "\n        sourcePath: packages/inner.tgz\n        sourceRegistry: registry.local:5000\n        local: true\n        deploymentName: nested\n        nameSpace: shop";
+        var missing = nested.Replace("inner.tgz", "missing.tgz");
         Directory.CreateDirectory(Path.Combine(kosi.Work, "outer", "packages"));
         File.Copy(inner, Path.Combine(kosi.Work, "outer", "packages", "inner.tgz"));
         var outer = kosi.Build("outer", $"""
@@ -157,8 +158,10 @@ public class DeployTests(HubFixture hub)
             update:
               tasks:
                 {task}update{nested}
+                {task}update{missing}
             delete:
               tasks:
+                {task}delete{missing}
                 {task}delete{nested}
             """);
         kosi.Write("login.yaml", "user: bob\npassword: secret\n");
@@ -175,8 +178,10 @@ public class DeployTests(HubFixture hub)
         output = kosi.Run("update", "-p", outer, "-f", "login.yaml", "--dname", "outer").Output;
         Assert.Contains("Could not find command inner-update", output);
         Assert.Contains("Package updated successfully.", output);
+        Assert.Contains("Package update failed.", output);
 
         output = kosi.Run("delete", "-p", outer, "-f", "login.yaml", "--dname", "outer").Output;
+        Assert.Contains("Package delete failed.", output);
         Assert.Contains("Package deleted successfully.", output);
         Assert.False(File.Exists(Record(kosi, "shop", "nested")));
     }

@@ -117,19 +117,19 @@ namespace PluginKosi
                 sandbox.GetLoggingManager().Debug1(channel, "Key 'values' not set. Using default value null.", false);
             }
 
-            if (local)
-            {
-                // The copy keeps the file name but lands in the current working directory. For
-                // example, sourcePath /pkgs/app.tgz with working directory /work gives
-                // /work/app.tgz. An existing file of that name is overwritten.
-                string localPath = Path.Combine(Directory.GetCurrentDirectory(), Path.GetFileName(sourcePath));
-                File.Copy(sourcePath, localPath, true);
-                // From here on the library is handed the copy, not the original path.
-                sourcePath = localPath;
-            }
-
             try
             {
+                if (local)
+                {
+                    // The copy keeps the file name but lands in the current working directory. For
+                    // example, sourcePath /pkgs/app.tgz with working directory /work gives
+                    // /work/app.tgz. An existing file of that name is overwritten.
+                    string localPath = Path.Combine(Directory.GetCurrentDirectory(), Path.GetFileName(sourcePath));
+                    File.Copy(sourcePath, localPath, true);
+                    // From here on the library is handed the copy, not the original path.
+                    sourcePath = localPath;
+                }
+
                 // The two null arguments sit between the converted values and local; Install
                 // passes null and an empty string in the same positions.
                 ITree kubeOpsCtlTree = this.kosiLib.Delete(sourcePath, sourceRegistry, V1.DynamicListToStringArray(values), null, null, local, userHub, deploymentName, namespaceName);

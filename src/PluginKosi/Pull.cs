@@ -51,6 +51,7 @@ namespace PluginKosi
                 if (string.IsNullOrEmpty(destinationPath) || Directory.Exists(destinationPath))
                 {
                     sandbox.GetLoggingManager().Error(this.channel, "The given path is a Directory. Please give a filename.", false);
+                    return false;
                 }
             }
             catch (Exception)

@@ -108,21 +108,20 @@ internal class Update
         {
             sandbox.GetLoggingManager().Debug1(channel, "Key 'values' not set. Using default value null.");
         }
-        // Copies the package into the current directory under the same file name, overwriting any
-        // existing file, and the library gets the copy's path. For example, /tmp/pkg.tgz with
-        // working directory /work becomes /work/pkg.tgz. The copy sits outside any try, so a
-        // failed copy throws out of Run instead of returning false.
-        if (local)
-        {
-            var destination = Path.Combine(Directory.GetCurrentDirectory(), Path.GetFileName(sourcePath));
-            File.Copy(sourcePath, destination, true);
-            sourcePath = destination;
-        }
-
         try
         {
-            // Exceptions from the update or from reading "update" are logged by message and make
-            // Run return false.
+            // Copies the package into the current directory under the same file name, overwriting any
+            // existing file, and the library gets the copy's path. For example, /tmp/pkg.tgz with
+            // working directory /work becomes /work/pkg.tgz.
+            if (local)
+            {
+                var destination = Path.Combine(Directory.GetCurrentDirectory(), Path.GetFileName(sourcePath));
+                File.Copy(sourcePath, destination, true);
+                sourcePath = destination;
+            }
+
+            // Exceptions from the copy, the update or from reading "update" are logged by message
+            // and make Run return false.
             var resultTree = kosiLib.Update(
                 sourcePath,
                 sourceRegistry,
