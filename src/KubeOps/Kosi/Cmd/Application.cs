@@ -104,23 +104,23 @@ public class Application
       var level = (string)file.GetElement("spec.logging")!;
       kosiConfig.SetLoggingLevel(level);
 
-      // set proxyhup
+      // set proxy
       kosiConfig.SetIsProxy((bool)file.GetElement("spec.proxy")!);
 
-      var test = new Dictionary<string, int>();
+      var logging = new Dictionary<string, int>();
 
       switch (level)
       {
-        case "error": test.Add(logChannel, (int)LoggingLevel.Error); break;
-        case "warning": test.Add(logChannel, (int)LoggingLevel.Warning); break;
-        case "info": test.Add(logChannel, (int)LoggingLevel.Info); break;
-        case "debug1": test.Add(logChannel, (int)LoggingLevel.Debug1); break;
-        case "debug2": test.Add(logChannel, (int)LoggingLevel.Debug2); break;
-        case "debug3": test.Add(logChannel, (int)LoggingLevel.Debug3); break;
-        default: test.Add(logChannel, (int)LoggingLevel.Error); break;
+        case "error": logging.Add(logChannel, (int)LoggingLevel.Error); break;
+        case "warning": logging.Add(logChannel, (int)LoggingLevel.Warning); break;
+        case "info": logging.Add(logChannel, (int)LoggingLevel.Info); break;
+        case "debug1": logging.Add(logChannel, (int)LoggingLevel.Debug1); break;
+        case "debug2": logging.Add(logChannel, (int)LoggingLevel.Debug2); break;
+        case "debug3": logging.Add(logChannel, (int)LoggingLevel.Debug3); break;
+        default: logging.Add(logChannel, (int)LoggingLevel.Error); break;
       }
 
-      kosiConfig.SetLogging(test);
+      kosiConfig.SetLogging(logging);
     }
     else
     {
@@ -189,8 +189,8 @@ public class Application
     log.Debug3(logChannel, "add update command");
 
     // deleteHandler
-    var deletter = new Delete(kubeopsroot, kosiConfig).DeleteHandler();
-    rootCommand.AddCommand(deletter);
+    var deleter = new Delete(kubeopsroot, kosiConfig).DeleteHandler();
+    rootCommand.AddCommand(deleter);
     log.Debug3(logChannel, "add delete command");
 
     // listHandler
