@@ -136,11 +136,11 @@ public class Delete
                     }
                 }
 
-                string file2 = string.Empty;
+                string package = string.Empty;
                 bool localPackageCheck = false;
                 if (!string.IsNullOrEmpty(localPackage))
                 {               
-                    file2= localPackage;
+                    package= localPackage;
                     localPackageCheck = true;
                 }
                 else if (!string.IsNullOrEmpty(packagename))
@@ -148,7 +148,7 @@ public class Delete
                     if(string.IsNullOrWhiteSpace(hub)){
                         throw new AppException(1000, "--hub flag requires parameter");
                     }
-                    file2 = packagename;
+                    package = packagename;
                 }
                 else
                 {
@@ -177,7 +177,7 @@ public class Delete
 
                 }
 
-                var kosiresult = Application.CreateKosiLib(_config).Delete(file2,"",fileNames,encryptedFileNames,passWord, localPackageCheck, hub, deploymentname, namespacename);
+                var kosiresult = Application.CreateKosiLib(_config).Delete(package,"",fileNames,encryptedFileNames,passWord, localPackageCheck, hub, deploymentname, namespacename);
                 Log.Info(logChannel, $"{(string)kosiresult.GetElement("delete")}");
 
             }

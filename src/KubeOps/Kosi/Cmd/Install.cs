@@ -127,11 +127,11 @@ public class Install
                     }
                 }
 
-                string file2 = string.Empty;
+                string package = string.Empty;
                 bool localPackageCheck=false;
                 if (!string.IsNullOrEmpty(localPackage))
                 {               
-                    file2= localPackage;
+                    package= localPackage;
                     localPackageCheck = true;
                 }
                 else if (!string.IsNullOrEmpty(packagename))
@@ -139,7 +139,7 @@ public class Install
                     if(string.IsNullOrWhiteSpace(hub)){
                         throw new AppException(1000, "--hub flag requires parameter");
                     }
-                    file2= packagename;
+                    package= packagename;
                 }
                 else
                 {
@@ -168,7 +168,7 @@ public class Install
                     }
                 }
 
-                var kosiresult = Application.CreateKosiLib(_config).Install(file2,"",fileNames,encryptedFileNames,passWord, localPackageCheck, hub, deploymentname, namespacename);
+                var kosiresult = Application.CreateKosiLib(_config).Install(package,"",fileNames,encryptedFileNames,passWord, localPackageCheck, hub, deploymentname, namespacename);
                 Log.Info(logChannel, $"{(string)kosiresult.GetElement("install")}");
 
                 return 0;

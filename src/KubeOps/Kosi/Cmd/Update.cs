@@ -109,7 +109,7 @@ public class Update
                     }
 
 
-                    string localFile;
+                    string package;
                     List<FileStream> fileStreams = new List<FileStream>();
                     if (fileNames != null && fileNames.Length > 0)
                     {
@@ -153,7 +153,7 @@ public class Update
 
                     if (!String.IsNullOrEmpty(localPackage))
                     {
-                        localFile = localPackage;
+                        package = localPackage;
                         isLocalPackage = true;
 
                     }
@@ -163,7 +163,7 @@ public class Update
                         {
                             throw new AppException(1000, "--hub flag requires parameter");
                         }
-                        localFile = packagename;
+                        package = packagename;
                     }
                     else
                     {
@@ -199,8 +199,8 @@ public class Update
                         }
                     }
 
-                    ITree plumb = Application.CreateKosiLib(_config).Update(localFile, "", fileNames, encryptedFileNames, password, isLocalPackage, hub, deploymentname, namespacename);
-                    Log.Info(logChannel, (string)plumb.GetElement("update"), false);
+                    ITree kosiresult = Application.CreateKosiLib(_config).Update(package, "", fileNames, encryptedFileNames, password, isLocalPackage, hub, deploymentname, namespacename);
+                    Log.Info(logChannel, (string)kosiresult.GetElement("update"), false);
                 }
                 catch (Exception e)
                 {
