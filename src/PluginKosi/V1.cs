@@ -48,10 +48,10 @@ public class V1 : IPlugin
         sandbox.GetLoggingManager().Debug3(channel, hub);
 
         // These settings and the verbosity map are handed to SetConfig below.
-        bool isRoot = false; 
+        bool housekeeping = false;
         var verbosityLevels = new Dictionary<string, int>
         {
-            { "kosi-install", 4 }
+            { "kosi-install", (int)LoggingLevel.Debug2 }
         };
 
         // An empty variable is treated the same as an unset one and falls back to the default
@@ -68,7 +68,7 @@ public class V1 : IPlugin
         IKosi kosiLib = new KosiLib();
         // Plugins are looked up under the root, for example /var/kubeops/plugins with the default
         // root.
-        kosiLib.SetConfig(kubeOpsRoot, hub, isRoot, verbosityLevels, Path.Combine(kubeOpsRoot, "plugins"));
+        kosiLib.SetConfig(kubeOpsRoot, hub, housekeeping, verbosityLevels, Path.Combine(kubeOpsRoot, "plugins"));
 
         // Stays empty when the key cannot be read, so the switch falls to default and logs "Could
         // not find command " with nothing after it.
