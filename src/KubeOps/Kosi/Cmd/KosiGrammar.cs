@@ -107,21 +107,21 @@ public class KosiGrammar : Grammar
 
         var task = new NonTerminal("TASK");
         var tasks = new NonTerminal("TASKS");
-        var task1 = new NonTerminal("TASK_STANDARD");
-        task1.Rule = pluginName + parameter + semiColon;
+        var taskStandard = new NonTerminal("TASK_STANDARD");
+        taskStandard.Rule = pluginName + parameter + semiColon;
 
-        var task1_2 = new NonTerminal("TASK_NESTED_1");
-        task1_2.Rule = pluginName + parameter + ((variable | Empty) + tasks);
+        var taskNested1 = new NonTerminal("TASK_NESTED_1");
+        taskNested1.Rule = pluginName + parameter + ((variable | Empty) + tasks);
         
-        var task1_3 = new NonTerminal("TASK_NESTED_2");
-        task1_3.Rule = pluginName + tasks;
+        var taskNested2 = new NonTerminal("TASK_NESTED_2");
+        taskNested2.Rule = pluginName + tasks;
 
         var taskList = new NonTerminal("TASK_LIST");
         taskList.Rule = MakePlusRule(taskList, task);
 
         tasks.Rule = bracesStart + taskList + bracesEnd;
 
-        task.Rule = task1 | task1_2 | task1_3;
+        task.Rule = taskStandard | taskNested1 | taskNested2;
 
         // Operations
         var installOperation = new NonTerminal("INSTALL");
