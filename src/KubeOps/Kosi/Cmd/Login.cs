@@ -60,7 +60,7 @@ public class Login
                             Console.Write("*");
                             password += key.KeyChar;
                         }
-                    } while (true != (ConsoleKey.Enter == key.Key));
+                    } while (key.Key != ConsoleKey.Enter);
                 }
 
                 IKosi kosiLib = Application.CreateKosiLib(_config);

@@ -74,7 +74,7 @@ public class Pull
                     return 1;
                 }
                 var ret = Application.CreateKosiLib(_config).Pull(package, filename, registry,targetRegistry, hub, tag);
-                if (ret.GetElement("error") != (null))
+                if (ret.GetElement("error") != null)
                 {
                     Log.Error(logChannel, (string)ret.GetElement("error"));
                     Log.Error(logChannel, "Package or image pull failed.");

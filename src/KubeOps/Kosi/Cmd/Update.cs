@@ -172,10 +172,10 @@ public class Update
 
 
                     string password = string.Empty;
-                    if ((encryptedFileNames.Length > 0))
+                    if (encryptedFileNames.Length > 0)
                     {
 
-                        if ((password == null) || (password.Length == 0))
+                        if (password == null || password.Length == 0)
                         {
                             Log.Info(logChannel,"Please enter password", false);
                             password = string.Empty;
