@@ -25,9 +25,9 @@ public class Build
         {
           try
           {
-            var currenDirectory = System.IO.Directory.GetCurrentDirectory();
-            var syntaxFilePath = Path.Combine(currenDirectory, "package.kosi");
-            var packageFilePath = Path.Combine(currenDirectory, "package.yaml");
+            var currentDirectory = System.IO.Directory.GetCurrentDirectory();
+            var syntaxFilePath = Path.Combine(currentDirectory, "package.kosi");
+            var packageFilePath = Path.Combine(currentDirectory, "package.yaml");
 
             if (File.Exists(syntaxFilePath))
             {
