@@ -228,8 +228,8 @@ public static class KosiGrammarExtensions
     private static string OperationToYaml(ParseTreeNode node, int level, string operation)
     {
         var word = $"{operation}:" + Environment.NewLine;
-        var childLevel = node.ChildNodes[1];
-        return word + TasksToYaml(childLevel, level);
+        var tasks = node.ChildNodes[1];
+        return word + TasksToYaml(tasks, level);
     }
 
     private static string TasksToYaml(ParseTreeNode node, int level)
